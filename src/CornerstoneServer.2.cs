@@ -41,6 +41,13 @@ public static partial class CornerstoneServer
 		return result;
 	}
 
+	public static CornerstoneCreateQuickLinkResult QuickLinkCreateDirect(string path)
+	{
+		CornerstoneCreateQuickLinkResult result = new CornerstoneCreateQuickLinkResult();
+		result = quickLinkCreateDirect(path);
+		return result;
+	}
+
 	public static CornerstoneEnumerateQuickLinkResult QuickLinkEnumeratePath(string path)
 	{
 		CornerstoneEnumerateQuickLinkResult result = new CornerstoneEnumerateQuickLinkResult();
@@ -293,7 +300,6 @@ public static partial class CornerstoneServer
                 // If nothing resolves, users ends up as "".
                 users = users.Trim(new char[] {','});
 
-                quickLink.SetValue(CornerstoneServer.FXDB_CNAME_QLPERMS, permissions);
                 quickLink.SetValue(CornerstoneServer.FXDB_CNAME_EMAILMSG, message);
                 createResult = system.QuickLinkShare(connection.SRTSession, path, users, quickLink);
                 // Failed is recorded before CheckResult so that it is already in place if the
@@ -324,6 +330,20 @@ public static partial class CornerstoneServer
         return result;
     }
 
+    private static string quickLinkPermissionValues(string permissions)
+    {
+        // The words "view", "download" and "edit" as the comma list of CORNER_QUICKLINK_PERM_*
+        // values, built as quickLinkCreate builds it.
+        string p = "";
+        if (permissions.Contains("view"))
+            p += ("," + CORNER_QUICKLINK_PERM_VIEW);
+        if (permissions.Contains("download"))
+            p += ("," + CORNER_QUICKLINK_PERM_DOWNLOAD);
+        if (permissions.Contains("edit"))
+            p += ("," + CORNER_QUICKLINK_PERM_DELETE);
+        return p.Trim(new char[] { ',' });
+    }
+
     private static CornerstoneDeleteQuickLinkResult quickLinkDelete(string path)
     {
         CornerstoneDeleteQuickLinkResult result = new CornerstoneDeleteQuickLinkResult();
@@ -336,6 +356,8 @@ public static partial class CornerstoneServer
             // execute
             IServerAPIResult deleteResult = system.QuickLinkCreateDataRow();
             CornerstoneResult.CheckResult(deleteResult);
+            quickLinkDeleteOwned(system, deleteResult.Result as DataRecord, CornerstoneServer.FXDB_CNAME_OBJECTNAME, getTranslatedObjectPath(connection.CurrentUserId, path));
+            result.Value = CornerstoneDeleteQuickLinkResult.CornerstoneDeleteQuickLinkResultValue.DeleteQuickLinkSucceeded;
 
             // success
             CornerstoneResult.CheckResult(deleteResult);
@@ -440,8 +462,8 @@ public static partial class CornerstoneServer
             {
                 DataRecord url = resolveResult.Result as DataRecord;
                 result.Value = CornerstoneResolveQuickLinkUrlResult.CornerstoneResolveQuickLinkUrlResultValue.ResolveQuickLinkSucceeded;
-                // The URL is the string form of the whole Result object.
-                result.QuickLinkUrl = Convert.ToString(resolveResult.Result);
+                // The URL is the resolved record's public link.
+                result.QuickLinkUrl = Convert.ToString(url[CornerstoneServer.FXDB_CNAME_PUBLINK]);
             }
             else
             {
@@ -630,5 +652,405 @@ public static partial class CornerstoneServer
 
         // done
         return result;
+    }
+
+    private static string getTranslatedObjectPath(string userId, string path)
+    {
+        // The object name a share stores: the owner's home folder followed by the path within it.
+        CornerstoneLookupUserParameterResult homeDir = CornerstoneServer.UserGetParameterByUserId(CornerstoneServer.FXDB_USER_CNAME_HOMEDIR, userId, null);
+        return homeDir.UserParameterValue + path;
+    }
+
+    private static string getTranslatedUserPath(string userId, string objectName, string sessionId = null)
+    {
+        // The path the owner sees: the object name without the owner's home folder. A name outside
+        // that folder, such as a quick send's folder, is returned as it is.
+        string homeDir = CornerstoneServer.UserGetParameterByUserId(CornerstoneServer.FXDB_USER_CNAME_HOMEDIR, userId, sessionId).UserParameterValue;
+        if (!String.IsNullOrEmpty(homeDir) && objectName.StartsWith(homeDir, StringComparison.OrdinalIgnoreCase))
+            return objectName.Substring(homeDir.Length);
+        return objectName;
+    }
+
+    private static CornerstoneEnumerateQuickLinkResult quickLinkEnumeratePath(string path)
+    {
+        // The current user's links on path.
+        string userId = CornerstoneServerConnection.GetCurrentConnection().CurrentUserId;
+        return quickLinkEnumerate(CornerstoneServer.FXDB_CNAME_OWNERID, CornerstoneServer.FXDB_CNAME_OBJECTNAME, getTranslatedObjectPath(userId, path));
+    }
+
+    private static CornerstoneEnumerateQuickLinkResult quickLinkEnumerateRecentlyShared()
+    {
+        // The links shared with the current user that are still marked recent.
+        return quickLinkEnumerate(CornerstoneServer.FXDB_CNAME_RECIPIENTID, CornerstoneServer.FXDB_CNAME_ISRECENT, "1");
+    }
+
+    // The columns of an enumerated link. The ticket password (ticketstub) is not handed out.
+    private static readonly string[] quickLinkColumns = { FXDB_CNAME_SERVERID, FXDB_CNAME_TICKETID, FXDB_CNAME_OWNERID,
+        FXDB_CNAME_RECIPIENTID, FXDB_CNAME_TICKETDATE, FXDB_CNAME_EXPIRETYPE, FXDB_CNAME_TICKET_EXPIREVALUE, FXDB_CNAME_EXPIREUSES,
+        FXDB_CNAME_ACCESSCOUNT, FXDB_CNAME_AUTHREQUIRED, FXDB_CNAME_QLPERMS, FXDB_CNAME_USERTYPE, FXDB_CNAME_OBJECTGUID,
+        FXDB_CNAME_OBJECTHASH, FXDB_CNAME_OBJECTNAME, FXDB_CNAME_PUBLINK, FXDB_CNAME_EMAILME, FXDB_CNAME_EMAILRECIPIENT,
+        FXDB_CNAME_EMAILRECEIPT, FXDB_CNAME_ISRECENT, FXDB_CNAME_SHARENAME, FXDB_CNAME_OBJECTISDIR, FXDB_CNAME_QLUNC,
+        FXDB_CNAME_NAME, FXDB_CNAME_TICKETTYPE, FXDB_CNAME_TICKETNAME, FXDB_CNAME_EMAILTO, FXDB_CNAME_EMAILFROM,
+        FXDB_CNAME_EMAILCC, FXDB_CNAME_EMAILBCC, FXDB_CNAME_EMAILMSG, FXDB_CNAME_EMAILSUBJ, FXDB_CNAME_DZ_FORMID };
+
+    private static CornerstoneEnumerateQuickLinkResult quickLinkEnumerate(string userField, string field, string value)
+    {
+        // The quick links whose userField is the current user and whose field holds value, each as
+        // a dictionary of its columns. A column a row lacks reads as "".
+        CornerstoneEnumerateQuickLinkResult result = new CornerstoneEnumerateQuickLinkResult();
+        CornerstoneServerConnection connection = CornerstoneServerConnection.GetCurrentConnection();
+
+        // validate
+        try
+        {
+            FileSystem system = connection.CreateFileSystem();
+
+            IServerAPIResult enumResult = system.QuickLinkCreateDataRow();
+            CornerstoneResult.CheckResult(enumResult);
+
+            DataRecord quickLink = enumResult.Result as DataRecord;
+            quickLink.SetValue(userField, connection.CurrentUserId);
+            quickLink.SetValue(field, value);
+            quickLink.SetValue(CornerstoneServer.FXDB_CNAME_TICKETTYPE, String.Format("{0}", (int)CornerstoneServer.CornerstoneTicketType.QuickLink));
+
+            enumResult = system.QuickLinkEnum(connection.SRTSession, quickLink, 0, 0, 0, Int32.MaxValue);
+            CornerstoneResult.CheckResult(enumResult);
+
+            DataTable table = enumResult.Result as DataTable;
+            for (int i = 0; table != null && i < table.Count; i++)
+                result.QuickLinks.Add(quickLinkColumns.ToDictionary(c => c, c => Convert.ToString(table[i][c])));
+            result.Value = CornerstoneEnumerateQuickLinkResult.CornerstoneEnumerateQuickLinkResultValue.EnumerateQuickLinkSucceeded;
+            result.ServerResult = enumResult;
+        }
+        catch (CornerstoneServerException e)
+        {
+            CornerstoneServerException.HandleCornerstoneException(e);
+        }
+        catch (Exception e)
+        {
+            connection.LogException(e);
+
+            result.Value = CornerstoneEnumerateQuickLinkResult.CornerstoneEnumerateQuickLinkResultValue.EnumerateQuickLinkFailed;
+        }
+
+        // done
+        return result;
+    }
+
+    private static IServerAPIResult quickLinkEnumerateOwned(FileSystem system, DataRecord quickLink)
+    {
+        // The current user's own quick links that match the fields already set in quickLink.
+        CornerstoneServerConnection connection = CornerstoneServerConnection.GetCurrentConnection();
+        quickLink.SetValue(CornerstoneServer.FXDB_CNAME_OWNERID, connection.CurrentUserId);
+        quickLink.SetValue(CornerstoneServer.FXDB_CNAME_TICKETTYPE, String.Format("{0}", (int)CornerstoneServer.CornerstoneTicketType.QuickLink));
+        return system.QuickLinkEnum(connection.SRTSession, quickLink, 0, 0, 0, Int32.MaxValue);
+    }
+
+    private static void quickLinkClearRecentFlag(string quicklink)
+    {
+        // The download passes "<ticketid>://": the ticket id is what comes before the colon. With no
+        // link given, the mark is cleared on every link shared with the current user.
+        CornerstoneServerConnection connection = CornerstoneServerConnection.GetCurrentConnection();
+
+        // validate
+        try
+        {
+            FileSystem system = connection.CreateFileSystem();
+
+            foreach (var link in quickLinkEnumerateRecentlyShared().QuickLinks)
+            {
+                if (quicklink != null && !link[CornerstoneServer.FXDB_CNAME_TICKETID].Equals(quicklink.Split(':')[0], StringComparison.OrdinalIgnoreCase))
+                    continue;
+
+                // execute
+                IServerAPIResult updateResult = system.QuickLinkCreateDataRow();
+                CornerstoneResult.CheckResult(updateResult);
+
+                DataRecord quickLink = updateResult.Result as DataRecord;
+                quickLink.SetValue(CornerstoneServer.FXDB_CNAME_TICKETID, link[CornerstoneServer.FXDB_CNAME_TICKETID]);
+                quickLink.SetValue(CornerstoneServer.FXDB_CNAME_ISRECENT, "0");
+                updateResult = system.QuickLinkUpdate(connection.SRTSession, quickLink);
+                CornerstoneResult.CheckResult(updateResult);
+            }
+        }
+        catch (CornerstoneServerException e)
+        {
+            CornerstoneServerException.HandleCornerstoneException(e);
+        }
+        catch (Exception e)
+        {
+            connection.LogException(e);
+        }
+    }
+
+    private static void quickLinkClearRecentlyShared()
+    {
+        quickLinkClearRecentFlag(null);
+    }
+
+    private static CornerstoneUnshareQuickLinkResult quickLinkUnshare(string quicklink)
+    {
+        // Removes that link of the current user.
+        return quickLinkUnshareWhere(CornerstoneServer.FXDB_CNAME_TICKETID, quicklink);
+    }
+
+    private static CornerstoneUnshareQuickLinkResult quickLinkUnshareAll(string objectGUID)
+    {
+        // Removes every link of the current user on that object.
+        return quickLinkUnshareWhere(CornerstoneServer.FXDB_CNAME_OBJECTGUID, objectGUID);
+    }
+
+    private static CornerstoneUnshareQuickLinkResult quickLinkUnshareWhere(string field, string value)
+    {
+        // Value stays failed when the current user has no such link.
+        CornerstoneUnshareQuickLinkResult result = new CornerstoneUnshareQuickLinkResult();
+        CornerstoneServerConnection connection = CornerstoneServerConnection.GetCurrentConnection();
+
+        // validate
+        try
+        {
+            FileSystem system = connection.CreateFileSystem();
+
+            IServerAPIResult unshareResult = system.QuickLinkCreateDataRow();
+            CornerstoneResult.CheckResult(unshareResult);
+
+            // execute
+            if (quickLinkDeleteOwned(system, unshareResult.Result as DataRecord, field, value) != 0)
+                result.Value = CornerstoneUnshareQuickLinkResult.CornerstoneUnshareQuickLinkResultValue.UnshareQuickLinkSucceeded;
+        }
+        catch (CornerstoneServerException e)
+        {
+            CornerstoneServerException.HandleCornerstoneException(e);
+        }
+        catch (Exception e)
+        {
+            connection.LogException(e);
+
+            result.Value = CornerstoneUnshareQuickLinkResult.CornerstoneUnshareQuickLinkResultValue.UnshareQuickLinkFailed;
+        }
+
+        // done
+        return result;
+    }
+
+    private static int quickLinkDeleteOwned(FileSystem system, DataRecord quickLink, string field, string value)
+    {
+        // Deletes the current user's quick links whose field holds value and returns how many. An
+        // empty value would match every link, so it deletes none. A failed call throws.
+        if (String.IsNullOrEmpty(value))
+            return 0;
+        quickLink.SetValue(field, value);
+        IServerAPIResult deleteResult = quickLinkEnumerateOwned(system, quickLink);
+        CornerstoneResult.CheckResult(deleteResult);
+
+        DataTable table = deleteResult.Result as DataTable;
+        for (int i = 0; table != null && i < table.Count; i++)
+        {
+            deleteResult = system.QuickLinkDelete(CornerstoneServerConnection.GetCurrentConnection().SRTSession, Convert.ToString(table[i][CornerstoneServer.FXDB_CNAME_TICKETID]));
+            CornerstoneResult.CheckResult(deleteResult);
+        }
+        return table == null ? 0 : table.Count;
+    }
+
+    private static CornerstoneModifyQuickLinkPermissionsResult quickLinkModifyPermission(string path, string username, string permissions, string quicklink)
+    {
+        // The link is found by its id among the current user's own links; path and username are
+        // not needed for that. Value stays failed when there is no such link.
+        CornerstoneModifyQuickLinkPermissionsResult result = new CornerstoneModifyQuickLinkPermissionsResult();
+        CornerstoneServerConnection connection = CornerstoneServerConnection.GetCurrentConnection();
+
+        // validate
+        try
+        {
+            FileSystem system = connection.CreateFileSystem();
+            DataTable table = null;
+
+            IServerAPIResult modifyResult = system.QuickLinkCreateDataRow();
+            CornerstoneResult.CheckResult(modifyResult);
+
+            DataRecord quickLink = modifyResult.Result as DataRecord;
+            quickLink.SetValue(CornerstoneServer.FXDB_CNAME_TICKETID, quicklink);
+            modifyResult = quickLinkEnumerateOwned(system, quickLink);
+            CornerstoneResult.CheckResult(modifyResult);
+
+            // execute
+            if (!String.IsNullOrEmpty(quicklink) && (table = modifyResult.Result as DataTable) != null && table.Count != 0)
+            {
+                quickLink.SetValue(CornerstoneServer.FXDB_CNAME_QLPERMS, quickLinkPermissionValues(permissions));
+                modifyResult = system.QuickLinkUpdate(connection.SRTSession, quickLink);
+                CornerstoneResult.CheckResult(modifyResult);
+                result.Value = CornerstoneModifyQuickLinkPermissionsResult.CornerstoneModifyQuickLinkPermissionsResultValue.ModifyQuickLinkPermissionsSucceeded;
+            }
+            result.ServerResult = modifyResult;
+        }
+        catch (CornerstoneServerException e)
+        {
+            CornerstoneServerException.HandleCornerstoneException(e);
+        }
+        catch (Exception e)
+        {
+            connection.LogException(e);
+
+            result.Value = CornerstoneModifyQuickLinkPermissionsResult.CornerstoneModifyQuickLinkPermissionsResultValue.ModifyQuickLinkPermissionsFailed;
+        }
+
+        // done
+        return result;
+    }
+
+    private static CornerstoneModifyQuickLinkPathResult quickLinkModifyPath(string path, string newPath)
+    {
+        // After a rename, the current user's links on path (or, for a folder, under it) name the
+        // new path. ServerResult is set before each check, since the rename reads it.
+        CornerstoneModifyQuickLinkPathResult result = new CornerstoneModifyQuickLinkPathResult();
+        CornerstoneServerConnection connection = CornerstoneServerConnection.GetCurrentConnection();
+
+        // validate
+        try
+        {
+            FileSystem system = connection.CreateFileSystem();
+            string obj = getTranslatedObjectPath(connection.CurrentUserId, path);
+            string newObj = getTranslatedObjectPath(connection.CurrentUserId, newPath);
+
+            IServerAPIResult modifyResult = system.QuickLinkCreateDataRow();
+            result.ServerResult = modifyResult;
+            CornerstoneResult.CheckResult(modifyResult);
+
+            DataRecord quickLink = modifyResult.Result as DataRecord;
+            modifyResult = quickLinkEnumerateOwned(system, quickLink);
+            result.ServerResult = modifyResult;
+            CornerstoneResult.CheckResult(modifyResult);
+
+            // execute
+            DataTable table = modifyResult.Result as DataTable;
+            for (int i = 0; table != null && i < table.Count; i++)
+            {
+                string name = Convert.ToString(table[i][CornerstoneServer.FXDB_CNAME_OBJECTNAME]);
+                if (!quickLinkIsOnPath(name, obj))
+                    continue;
+
+                name = newObj + name.Substring(obj.Length);
+                quickLink.SetValue(CornerstoneServer.FXDB_CNAME_TICKETID, Convert.ToString(table[i][CornerstoneServer.FXDB_CNAME_TICKETID]));
+                quickLink.SetValue(CornerstoneServer.FXDB_CNAME_OBJECTNAME, name);
+                quickLink.SetValue(CornerstoneServer.FXDB_CNAME_NAME, System.IO.Path.GetFileName(name));
+                quickLink.SetValue(CornerstoneServer.FXDB_CNAME_SHARENAME, System.IO.Path.GetFileName(name));
+                modifyResult = system.QuickLinkUpdate(connection.SRTSession, quickLink);
+                result.ServerResult = modifyResult;
+                CornerstoneResult.CheckResult(modifyResult);
+            }
+            result.Value = CornerstoneModifyQuickLinkPathResult.CornerstoneModifyQuickLinkPathResultValue.ModifyQuickLinkPathSucceeded;
+        }
+        catch (CornerstoneServerException e)
+        {
+            CornerstoneServerException.HandleCornerstoneException(e);
+        }
+        catch (Exception e)
+        {
+            connection.LogException(e);
+
+            result.Value = CornerstoneModifyQuickLinkPathResult.CornerstoneModifyQuickLinkPathResultValue.ModifyQuickLinkPathFailed;
+        }
+
+        // done
+        return result;
+    }
+
+    private static bool quickLinkIsOnPath(string name, string obj)
+    {
+        // A stored object name is on obj when it is obj itself or lies inside the folder obj.
+        return name == obj || name.StartsWith(obj + "/", StringComparison.Ordinal);
+    }
+
+    private static CornerstonePathIsSharedResult quickLinkIsPathShared(string path)
+    {
+        // Whether the current user has a link on path or, for a folder, under it.
+        CornerstonePathIsSharedResult result = new CornerstonePathIsSharedResult();
+        CornerstoneServerConnection connection = CornerstoneServerConnection.GetCurrentConnection();
+
+        // validate
+        try
+        {
+            FileSystem system = connection.CreateFileSystem();
+            string obj = getTranslatedObjectPath(connection.CurrentUserId, path);
+
+            IServerAPIResult sharedResult = system.QuickLinkCreateDataRow();
+            CornerstoneResult.CheckResult(sharedResult);
+
+            sharedResult = quickLinkEnumerateOwned(system, sharedResult.Result as DataRecord);
+            CornerstoneResult.CheckResult(sharedResult);
+
+            DataTable table = sharedResult.Result as DataTable;
+            for (int i = 0; table != null && i < table.Count && !result.IsShared; i++)
+                result.IsShared = quickLinkIsOnPath(Convert.ToString(table[i][CornerstoneServer.FXDB_CNAME_OBJECTNAME]), obj);
+            result.Value = Cornerstone.Preview.Interfaces.Result.Value.OPERATION_SUCCEEDED;
+            result.ServerResult = sharedResult;
+        }
+        catch (CornerstoneServerException e)
+        {
+            CornerstoneServerException.HandleCornerstoneException(e);
+        }
+        catch (Exception e)
+        {
+            connection.LogException(e);
+        }
+
+        // done
+        return result;
+    }
+
+    private static string quickLinkGetPermissions(string quickLinkId, string path, string sessionId)
+    {
+        // As quickSendGetPermissions, for the quick-link ticket type: the link's permissions, with
+        // List added at the root of a shared folder.
+        string result = "";
+        CornerstoneServerConnection connection = CornerstoneServerConnection.GetCurrentConnection();
+
+        // validate
+        try
+        {
+            FileSystem system = connection.CreateFileSystem();
+            DataTable table = null;
+
+            IServerAPIResult permissionsResult = system.QuickLinkCreateDataRow();
+            CornerstoneResult.CheckResult(permissionsResult);
+
+            DataRecord quickLink = permissionsResult.Result as DataRecord;
+            quickLink.SetValue(CornerstoneServer.FXDB_CNAME_TICKETID, quickLinkId);
+            quickLink.SetValue(CornerstoneServer.FXDB_CNAME_TICKETTYPE, String.Format("{0}", (int)CornerstoneServer.CornerstoneTicketType.QuickLink));
+
+            permissionsResult = system.QuickLinkEnum(connection.SRTSession, quickLink, 0, 0, 0, Int32.MaxValue);
+            CornerstoneResult.CheckResult(permissionsResult);
+
+            for (int i = 0; (table = permissionsResult.Result as DataTable) != null && i < table.Count; i++)
+            {
+                quickLink = table[i];
+                string qlPerms = Convert.ToString(quickLink[CornerstoneServer.FXDB_CNAME_QLPERMS]);
+                if (Convert.ToString(quickLink[CornerstoneServer.FXDB_CNAME_TICKETID]).ToLower() != quickLinkId.ToLower())
+                    continue;
+
+                if (path.EndsWith("://") && IsDirectory(path, sessionId).BooleanValue)
+                    qlPerms = CornerstoneServerFileElement.SetPermission(qlPerms, CornerstoneServerFileElementPermissionBit.List);
+                result = CornerstoneServerFileElement.SanitizePermissions(qlPerms);
+                break;
+            }
+        }
+        catch (CornerstoneServerException e)
+        {
+            CornerstoneServerException.HandleCornerstoneException(e);
+        }
+        catch (Exception e)
+        {
+            connection.LogException(e);
+        }
+
+        // done
+        return result;
+    }
+
+    private static bool quickLinkEFSAuthenticationRequired()
+    {
+        // The server setting EFSAuthRequired: links must be opened with authentication when "1".
+        CornerstoneServerConnection connection = CornerstoneServerConnection.GetCurrentConnection();
+        return ((Params)connection.SRTServer.Params)[FX_REGVAL_SHARED_EFS_AUTHREQUIRED] == "1";
     }
 }

@@ -563,6 +563,125 @@ public static partial class CornerstoneServer
         }
         return result;
     }
+    private static List<DataRecord> quickSendRecipientRows(FileSystem serverInterop, CornerstoneServerConnection serverInfo, string path)
+    {
+        // The rows of the current user's quick sends that share the object guid of the ticket in
+        // path ("<ticketid>://" or the bare id): one row per recipient.
+        List<DataRecord> rows = new List<DataRecord>();
+        string ticketId = path.Contains(":") ? path.Substring(0, path.IndexOf(":")) : path;
+
+        IServerAPIResult serverResult = serverInterop.QuickLinkCreateDataRow();
+        CornerstoneResult.CheckResult(serverResult);
+        DataRecord filterRow = serverResult.Result as DataRecord;
+        filterRow.SetValue(FXDB_CNAME_OWNERID, serverInfo.CurrentUserId);
+        filterRow.SetValue(FXDB_CNAME_TICKETTYPE, string.Format("{0}", 1));
+
+        serverResult = serverInterop.QuickLinkEnum(serverInfo.SRTSession, filterRow, (int)CornerstoneServerSortType.None, (int)CornerstoneServerSortDirection.None, 0, int.MaxValue);
+        CornerstoneResult.CheckResult(serverResult);
+
+        DataTable dtResult = serverResult.Result as DataTable;
+        string objectGuid = null;
+        for (int i = 0; dtResult != null && i < dtResult.Count; i++)
+        {
+            if (Convert.ToString(dtResult[i][FXDB_CNAME_TICKETID]).ToLower() == ticketId.ToLower())
+                objectGuid = Convert.ToString(dtResult[i][FXDB_CNAME_OBJECTGUID]);
+        }
+        for (int i = 0; objectGuid != null && i < dtResult.Count; i++)
+        {
+            if (Convert.ToString(dtResult[i][FXDB_CNAME_OBJECTGUID]) == objectGuid)
+                rows.Add(dtResult[i]);
+        }
+        return rows;
+    }
+
+    private static CornerstoneEnumerateQuickLinkResult quickSendEnumeratePath(string path)
+    {
+        CornerstoneEnumerateQuickLinkResult result = new CornerstoneEnumerateQuickLinkResult();
+        CornerstoneServerConnection serverInfo = CornerstoneServerConnection.GetCurrentConnection();
+        try
+        {
+            FileSystem serverInterop = serverInfo.CreateFileSystem();
+            foreach (DataRecord resultRow in quickSendRecipientRows(serverInterop, serverInfo, path))
+            {
+                Dictionary<string, string> quickSend = new Dictionary<string, string>();
+                foreach (string column in new string[] { FXDB_CNAME_TICKETID, FXDB_CNAME_RECIPIENTID, FXDB_CNAME_QLPERMS, FXDB_CNAME_EXPIRETYPE, FXDB_CNAME_TICKET_EXPIREVALUE, FXDB_CNAME_PUBLINK, FXDB_CNAME_TICKETDATE })
+                    quickSend[column] = Convert.ToString(resultRow[column]);
+                result.QuickLinks.Add(quickSend);
+            }
+            result.Value = CornerstoneEnumerateQuickLinkResult.CornerstoneEnumerateQuickLinkResultValue.EnumerateQuickLinkSucceeded;
+        }
+        catch (CornerstoneServerException cornerstoneEx)
+        {
+            CornerstoneServerException.HandleCornerstoneException(cornerstoneEx);
+        }
+        catch (Exception ex)
+        {
+            serverInfo.LogException(ex);
+            result.Value = CornerstoneEnumerateQuickLinkResult.CornerstoneEnumerateQuickLinkResultValue.EnumerateQuickLinkFailed;
+        }
+        return result;
+    }
+
+    private static CornerstoneModifyQuickLinkPermissionsResult quickSendModifyPermission(string path, string username, string permissions, string quicklink)
+    {
+        CornerstoneModifyQuickLinkPermissionsResult result = new CornerstoneModifyQuickLinkPermissionsResult();
+        CornerstoneServerConnection serverInfo = CornerstoneServerConnection.GetCurrentConnection();
+        try
+        {
+            FileSystem serverInterop = serverInfo.CreateFileSystem();
+            IServerAPIResult serverResult = serverInterop.QuickLinkCreateDataRow();
+            CornerstoneResult.CheckResult(serverResult);
+
+            DataRecord quicksendRow = serverResult.Result as DataRecord;
+            quicksendRow.SetValue(FXDB_CNAME_TICKETID, quicklink);
+            quicksendRow.SetValue(FXDB_CNAME_QLPERMS, quickLinkPermissionValues(permissions));
+
+            serverResult = serverInterop.QuickLinkUpdate(serverInfo.SRTSession, quicksendRow);
+            if (serverResult.ErrorCode == 0)
+                result.Value = CornerstoneModifyQuickLinkPermissionsResult.CornerstoneModifyQuickLinkPermissionsResultValue.ModifyQuickLinkPermissionsSucceeded;
+            CornerstoneResult.CheckResult(serverResult);
+            result.ServerResult = serverResult;
+        }
+        catch (CornerstoneServerException cornerstoneEx)
+        {
+            CornerstoneServerException.HandleCornerstoneException(cornerstoneEx);
+        }
+        catch (Exception ex)
+        {
+            serverInfo.LogException(ex);
+            result.Value = CornerstoneModifyQuickLinkPermissionsResult.CornerstoneModifyQuickLinkPermissionsResultValue.ModifyQuickLinkPermissionsFailed;
+        }
+        return result;
+    }
+
+    private static CornerstoneDeleteQuickSendResult quickSendDelete(string path)
+    {
+        CornerstoneDeleteQuickSendResult result = new CornerstoneDeleteQuickSendResult();
+        CornerstoneServerConnection serverInfo = CornerstoneServerConnection.GetCurrentConnection();
+        try
+        {
+            FileSystem serverInterop = serverInfo.CreateFileSystem();
+            foreach (DataRecord resultRow in quickSendRecipientRows(serverInterop, serverInfo, path))
+            {
+                IServerAPIResult serverResult = serverInterop.QuickLinkDelete(serverInfo.SRTSession, Convert.ToString(resultRow[FXDB_CNAME_TICKETID]));
+                if (serverResult.ErrorCode == 0)
+                    result.Value = CornerstoneDeleteQuickSendResult.CornerstoneDeleteQuickSendResultValue.DeleteQuickSendSucceeded;
+                else
+                    result.Value = CornerstoneDeleteQuickSendResult.CornerstoneDeleteQuickSendResultValue.DeleteQuickSendFailed;
+                CornerstoneResult.CheckResult(serverResult);
+            }
+        }
+        catch (CornerstoneServerException cornerstoneEx)
+        {
+            CornerstoneServerException.HandleCornerstoneException(cornerstoneEx);
+        }
+        catch (Exception ex)
+        {
+            serverInfo.LogException(ex);
+            result.Value = CornerstoneDeleteQuickSendResult.CornerstoneDeleteQuickSendResultValue.DeleteQuickSendFailed;
+        }
+        return result;
+    }
     #endregion
     #endregion
 }

@@ -3,10 +3,22 @@ using System.Collections.Generic;
 using System.Web;
 using System.IO;
 using System.Configuration;
-using BRADETO.Titan.Interop;
+using SRT.Titan.Interop;
 
 public static partial class CornerstoneServer
 {
+    public static CornerstonePathExistsResult DirectoryPathExists(string path)
+    {
+        CornerstonePathExistsResult result = new CornerstonePathExistsResult();
+        result = directoryPathExists(path);
+        return result;
+    }
+
+    public static String DirectoryGetUniqueName(String path)
+    {
+        return directoryGetUniqueName(path);
+    }
+
     ////////////////////////////////////////////////////
     //
     // File System
@@ -21,7 +33,7 @@ public static partial class CornerstoneServer
         try
         {
             FileSystem fs = c.CreateFileSystem();
-            result = fs.CreateFolder(c.BRADETOSession, path);
+            result = fs.CreateFolder(c.SRTSession, path);
             // An already-existing folder is not treated as an error, so creating a folder twice is
             // harmless.
             CornerstoneResult.CheckResult(result, new int[] { (int)CornerstoneServerErrorCode.SR_E_ALREADYEXISTS });
@@ -51,7 +63,7 @@ public static partial class CornerstoneServer
         try
         {
             FileSystem fs = c.CreateFileSystem();
-            result = fs.DeleteFolder(c.BRADETOSession, path, (int)CornerstoneServerDeleteObjectMode.DeleteAll);
+            result = fs.DeleteFolder(c.SRTSession, path, (int)CornerstoneServerDeleteObjectMode.DeleteAll);
             CornerstoneResult.CheckResult(result);
         }
         catch (CornerstoneServerException ex)
@@ -79,7 +91,7 @@ public static partial class CornerstoneServer
         try
         {
             FileSystem fs = c.CreateFileSystem();
-            result = fs.DeleteFile(c.BRADETOSession, path);
+            result = fs.DeleteFile(c.SRTSession, path);
 
             CornerstoneResult.CheckResult(result);
         }
@@ -107,7 +119,7 @@ public static partial class CornerstoneServer
         try
         {
             FileSystem fs = c.CreateFileSystem();
-            IServerAPIResult result = fs.GetObjectProperties(c.BRADETOSession, path);
+            IServerAPIResult result = fs.GetObjectProperties(c.SRTSession, path);
             if (result.ErrorCode == 0)
             {
                 DataRecord record = result.Result as DataRecord;
@@ -239,7 +251,7 @@ public static partial class CornerstoneServer
 
             string permissions = "";
 
-            int result = fs.GetPermissions(c.BRADETOSession, path, out permissions);
+            int result = fs.GetPermissions(c.SRTSession, path, out permissions);
             // Permissions are normalised before the result code is checked. Callers only see the
             // sanitized string.
             permissions = CornerstoneServerFileElement.SanitizePermissions(permissions);
@@ -312,6 +324,8 @@ public static partial class CornerstoneServer
         result = streamingUploadFileContent(context, file, collection);
         return result;
     }
+
+    private static Dictionary<string, string> streamingMimeTypes = new Dictionary<string, string>();
 
     public static string StreamingGetMimeType(string path)
     {
@@ -404,7 +418,7 @@ public static partial class CornerstoneServer
                 // up the element.
                 if (c.GetSessionIsQuickLink())
                 {
-                    r = fs.OpenFileStream(c.BRADETOSession, path, (int)CornerstoneServerOpenPermissions.ReadOnly, 0);
+                    r = fs.OpenFileStream(c.SRTSession, path, (int)CornerstoneServerOpenPermissions.ReadOnly, 0);
                 }
                 else
                 {
@@ -416,12 +430,12 @@ public static partial class CornerstoneServer
                             // Folders are streamed through a folder stream; plain files open
                             // read-only.
                             if ((el.Behavior & (int)CornerstoneServerFileElementBehavior.Folder) == (int)CornerstoneServerFileElementBehavior.Folder)
-                                r = fs.OpenFolderStream(c.BRADETOSession, path);
+                                r = fs.OpenFolderStream(c.SRTSession, path);
                             else
                             {
-                                c.BRADETOServer.SRLogMsg((int)SRLogType.Debug, "WebUI: Opening " + path + " for downloading...");
-                                r = fs.OpenFileStream(c.BRADETOSession, path, (int)CornerstoneServerOpenPermissions.ReadOnly, 0);
-                                c.BRADETOServer.SRLogMsg((int)SRLogType.Debug, "WebUI: Opening " + path + " for downloading, back from OpenFileStraeam, result.result=" + r.ErrorCode);
+                                c.SRTServer.SRLogMsg((int)SRLogType.Debug, "WebUI: Opening " + path + " for downloading...");
+                                r = fs.OpenFileStream(c.SRTSession, path, (int)CornerstoneServerOpenPermissions.ReadOnly, 0);
+                                c.SRTServer.SRLogMsg((int)SRLogType.Debug, "WebUI: Opening " + path + " for downloading, back from OpenFileStraeam, result.result=" + r.ErrorCode);
                             }
                         }
                         else
@@ -433,7 +447,7 @@ public static partial class CornerstoneServer
                     {
                         // Several paths are sent as one batch request, joined with "|".
                         string multiPath = string.Join("|", paths);
-                        r = fs.OpenBatchStream(c.BRADETOSession, multiPath);
+                        r = fs.OpenBatchStream(c.SRTSession, multiPath);
                     }
                 }
                 CornerstoneResult.CheckResult(r);
@@ -441,11 +455,11 @@ public static partial class CornerstoneServer
                 {
                     if (r.Result != null)
                     {
-                        c.BRADETOServer.SRLogMsg((int)SRLogType.Debug, "WebUI: ErrorCode was ok and Result ! NULL, so grabbing gthe stream");
-                        BRADETOStream stream = r.Result as BRADETOStream;
+                        c.SRTServer.SRLogMsg((int)SRLogType.Debug, "WebUI: ErrorCode was ok and Result ! NULL, so grabbing gthe stream");
+                        SRTStream stream = r.Result as SRTStream;
                         if (stream != null)
                         {
-                            c.BRADETOServer.SRLogMsg((int)SRLogType.Debug, "WebUI: stream is NOT null, good, stream.name=" +
+                            c.SRTServer.SRLogMsg((int)SRLogType.Debug, "WebUI: stream is NOT null, good, stream.name=" +
                                                                        stream.Name + ", Size=" + stream.Size);
                             // The MIME type is taken from the session, set before this call. A
                             // null value becomes an empty content type.
@@ -457,7 +471,7 @@ public static partial class CornerstoneServer
                             String fileName = stream.Name;
                             String originalFileName = (String)HttpContext.Current.Session["DownloadOriginalFile"];
                             
-                            c.BRADETOServer.SRLogMsg((int)SRLogType.Debug, "WebUI: streamOriginalName=" + originalFileName);
+                            c.SRTServer.SRLogMsg((int)SRLogType.Debug, "WebUI: streamOriginalName=" + originalFileName);
 
                             if (String.IsNullOrEmpty(originalFileName))
                                 originalFileName = "";
@@ -496,7 +510,7 @@ public static partial class CornerstoneServer
                             if (size != 0)
                                 HttpContext.Current.Response.AppendHeader("Content-Length", fileSize);
 
-                            c.BRADETOServer.SRLogMsg((int)SRLogType.Debug, "WebUI: contentDisposition=" + contentDisposition);
+                            c.SRTServer.SRLogMsg((int)SRLogType.Debug, "WebUI: contentDisposition=" + contentDisposition);
 
                             try
                             {
@@ -520,14 +534,14 @@ public static partial class CornerstoneServer
 
                             try
                             {
-                                c.BRADETOServer.SRLogMsg((int)SRLogType.Debug, "WebUI: entering loop to download 4MB at a time");
+                                c.SRTServer.SRLogMsg((int)SRLogType.Debug, "WebUI: entering loop to download 4MB at a time");
                                 if (buffer != null)
                                 {
                                     while (offset > 0 && HttpContext.Current.Response.IsClientConnected)
                                     {
                                         loopCount++;
                                         offset = stream.Read(buffer.Length, buffer);
-                                        c.BRADETOServer.SRLogMsg((int)SRLogType.Debug, "WebUI: loop, read bytes=" + offset + " LoopCount=" + loopCount);
+                                        c.SRTServer.SRLogMsg((int)SRLogType.Debug, "WebUI: loop, read bytes=" + offset + " LoopCount=" + loopCount);
                                         if (offset > 0)
                                         {
                                             // A full buffer is written as is. A short read is
@@ -559,7 +573,7 @@ public static partial class CornerstoneServer
                                             }
                                         }
                                     }
-                                    c.BRADETOServer.SRLogMsg((int)SRLogType.Debug, "WebUI: exiting download loop, successful download!");
+                                    c.SRTServer.SRLogMsg((int)SRLogType.Debug, "WebUI: exiting download loop, successful download!");
                                 }
                             }
                             catch (Exception ex)
@@ -572,7 +586,7 @@ public static partial class CornerstoneServer
                             stream.Close((int)CornerstoneServerCloseModifications.SaveModifications);
                             result = true;
 
-                            c.BRADETOServer.SRLogMsg((int)SRLogType.Debug, "WebUI: CLosed stream; successful download!");
+                            c.SRTServer.SRLogMsg((int)SRLogType.Debug, "WebUI: CLosed stream; successful download!");
                         }
                     }
                 }
@@ -608,7 +622,7 @@ public static partial class CornerstoneServer
                 FileSystem fs = c.CreateFileSystem();
                 if (c.GetSessionIsQuickLink())
                 {
-                    r = fs.OpenFileStream(c.BRADETOSession, path, (int)CornerstoneServerOpenPermissions.ReadOnly, 0);
+                    r = fs.OpenFileStream(c.SRTSession, path, (int)CornerstoneServerOpenPermissions.ReadOnly, 0);
                     CornerstoneResult.CheckResult(r);
                 }
                 else
@@ -617,9 +631,9 @@ public static partial class CornerstoneServer
                     if (el != null)
                     {
                         if ((el.Behavior & (int)CornerstoneServerFileElementBehavior.Folder) == (int)CornerstoneServerFileElementBehavior.Folder)
-                            r = fs.OpenFolderStream(c.BRADETOSession, path);
+                            r = fs.OpenFolderStream(c.SRTSession, path);
                         else
-                            r = fs.OpenFileStream(c.BRADETOSession, path, (int)CornerstoneServerOpenPermissions.ReadOnly, 0);
+                            r = fs.OpenFileStream(c.SRTSession, path, (int)CornerstoneServerOpenPermissions.ReadOnly, 0);
                         CornerstoneResult.CheckResult(r);
                     }
                     else
@@ -634,7 +648,7 @@ public static partial class CornerstoneServer
                             // The whole file is buffered in memory before being returned, so the
                             // size is bounded by available memory.
                             ms = new MemoryStream();
-                            BRADETOStream stream = r.Result as BRADETOStream;
+                            SRTStream stream = r.Result as SRTStream;
                             if (stream != null)
                             {
                                 int bufferSize = 65536;
@@ -700,7 +714,7 @@ public static partial class CornerstoneServer
     {
         // The server stream lives in the session under "WebUi.Upload.Stream" across chunk
         // requests. It is keyed by session only, so one chunked upload per session is assumed.
-        BRADETOStream stream = null;
+        SRTStream stream = null;
 
         CornerstoneUploadResult result = new CornerstoneUploadResult();
         CornerstoneServerConnection c = CornerstoneServerConnection.GetCurrentConnection(context);
@@ -717,17 +731,17 @@ public static partial class CornerstoneServer
             FileSystem fs = c.CreateFileSystem();
 
             // KeepAlive so session doesn't expire during long upload 
-            ServerAPIResult r = fs.KeepAlive(c.BRADETOSession);
+            ServerAPIResult r = fs.KeepAlive(c.SRTSession);
 
             // The first chunk creates or overwrites the file and sizes it from this chunk. Later
             // chunks reuse the session stream, or reopen the file for append if the session lost
             // it.
             if (config.IsFirstChunk)
-                r = fs.OpenFileStream(c.BRADETOSession, config.FullPath, (int)CornerstoneServerOpenPermissions.Write, in_.Length);
+                r = fs.OpenFileStream(c.SRTSession, config.FullPath, (int)CornerstoneServerOpenPermissions.Write, in_.Length);
             else
             {
                 if (context.Session["WebUi.Upload.Stream"] == null)
-                    r = fs.OpenFileStream(c.BRADETOSession, config.FullPath, (int)CornerstoneServerOpenPermissions.Append, in_.Length);
+                    r = fs.OpenFileStream(c.SRTSession, config.FullPath, (int)CornerstoneServerOpenPermissions.Append, in_.Length);
                 else
                     r = fs.QuickLinkCreateDataRow();
             }
@@ -737,8 +751,8 @@ public static partial class CornerstoneServer
             // writing.
             if (r.ErrorCode == 0 || (!config.IsFirstChunk && context.Session["WebUi.Upload.Stream"] != null))
             {
-                if (config.IsFirstChunk) stream = r.Result as BRADETOStream;
-                else stream = context.Session["WebUi.Upload.Stream"] as BRADETOStream;
+                if (config.IsFirstChunk) stream = r.Result as SRTStream;
+                else stream = context.Session["WebUi.Upload.Stream"] as SRTStream;
                 if (stream != null)
                 {
                     context.Session["WebUi.Upload.Stream"] = stream;
@@ -764,16 +778,16 @@ public static partial class CornerstoneServer
                     if (r.ErrorCode != 0)
                     {
                         if (r.ErrorCode == (int)CornerstoneServerErrorCode.SR_E_QUOTAEXCEEDED)
-                            c.BRADETOServer.SetLastError(r.ErrorCode, "Quota exceeded");
+                            c.SRTServer.SetLastError(r.ErrorCode, "Quota exceeded");
                         else if (r.ErrorCode == (int)CornerstoneServerErrorCode.SR_E_FILEALREADYEXISTS)
-                            c.BRADETOServer.SetLastError(r.ErrorCode, "Can't create file");
+                            c.SRTServer.SetLastError(r.ErrorCode, "Can't create file");
                         else
-                            c.BRADETOServer.SetLastError(r.ErrorCode, c.BRADETOServer.GetErrorMessage(r.ErrorCode));
+                            c.SRTServer.SetLastError(r.ErrorCode, c.SRTServer.GetErrorMessage(r.ErrorCode));
 
                         // On a write error the partial file is closed and deleted, then the error
                         // is raised through CheckResult.
                         stream.Close(1);
-                        fs.DeleteFile(c.BRADETOSession, config.FullPath);
+                        fs.DeleteFile(c.SRTSession, config.FullPath);
 
                         CornerstoneResult.CheckResult(r);
                     }
@@ -800,11 +814,11 @@ public static partial class CornerstoneServer
                 context.Session.Remove("WebUi.Upload.Stream");
 
                 if (r.ErrorCode == (int) CornerstoneServerErrorCode.SR_E_QUOTAEXCEEDED) 
-                    c.BRADETOServer.SetLastError(r.ErrorCode, "Quota exceeded");
+                    c.SRTServer.SetLastError(r.ErrorCode, "Quota exceeded");
                 else if (r.ErrorCode == (int) CornerstoneServerErrorCode.SR_E_FILEALREADYEXISTS) 
-                    c.BRADETOServer.SetLastError(r.ErrorCode, "Can't create file");
+                    c.SRTServer.SetLastError(r.ErrorCode, "Can't create file");
                 else
-                    c.BRADETOServer.SetLastError(r.ErrorCode, c.BRADETOServer.GetErrorMessage(r.ErrorCode));
+                    c.SRTServer.SetLastError(r.ErrorCode, c.SRTServer.GetErrorMessage(r.ErrorCode));
 
                 CornerstoneResult.CheckResult(r);
 
@@ -853,16 +867,16 @@ public static partial class CornerstoneServer
 
         // Open file for writing
         if (config.IsFirstChunk)
-            r = fs.OpenFileStream(c.BRADETOQuickSendSession, config.FullPath, (int)CornerstoneServerOpenPermissions.Write, in_.Length);
+            r = fs.OpenFileStream(c.SRTQuickSendSession, config.FullPath, (int)CornerstoneServerOpenPermissions.Write, in_.Length);
         else
-            r = fs.OpenFileStream(c.BRADETOQuickSendSession, config.FullPath, (int)CornerstoneServerOpenPermissions.Append, in_.Length);
+            r = fs.OpenFileStream(c.SRTQuickSendSession, config.FullPath, (int)CornerstoneServerOpenPermissions.Append, in_.Length);
 
         CornerstoneResult.CheckResult(r);
 
         if (r.ErrorCode == 0)
         {
             // Obtain stream
-            BRADETOStream stream = r.Result as BRADETOStream;
+            SRTStream stream = r.Result as SRTStream;
             if (stream != null)
             {
 
@@ -888,16 +902,16 @@ public static partial class CornerstoneServer
                 if (r.ErrorCode != 0)
                 {
                     if (r.ErrorCode == (int)CornerstoneServerErrorCode.SR_E_QUOTAEXCEEDED)
-                        c.BRADETOServer.SetLastError(r.ErrorCode, "Quota exceeded");
+                        c.SRTServer.SetLastError(r.ErrorCode, "Quota exceeded");
                     else if (r.ErrorCode == (int)CornerstoneServerErrorCode.SR_E_FILEALREADYEXISTS)
-                        c.BRADETOServer.SetLastError(r.ErrorCode, "Can't create file");
+                        c.SRTServer.SetLastError(r.ErrorCode, "Can't create file");
                     else
-                        c.BRADETOServer.SetLastError(r.ErrorCode, c.BRADETOServer.GetErrorMessage(r.ErrorCode));
+                        c.SRTServer.SetLastError(r.ErrorCode, c.SRTServer.GetErrorMessage(r.ErrorCode));
 
-                    // Mirrors the logged-in upload: the partial file is removed before the error
-                    // is raised.
+                    // As in the logged-in upload, the partial file is removed before the error is
+                    // raised, here through the quick-send session that opened it.
                     stream.Close(1);
-                    fs.DeleteFile(c.BRADETOSession, config.FullPath);
+                    fs.DeleteFile(c.SRTQuickSendSession, config.FullPath);
 
                     CornerstoneResult.CheckResult(r);
                 }
@@ -913,17 +927,125 @@ public static partial class CornerstoneServer
         else
         {
             if (r.ErrorCode == (int)CornerstoneServerErrorCode.SR_E_QUOTAEXCEEDED)
-                c.BRADETOServer.SetLastError(r.ErrorCode, "Quota exceeded");
+                c.SRTServer.SetLastError(r.ErrorCode, "Quota exceeded");
             else if (r.ErrorCode == (int)CornerstoneServerErrorCode.SR_E_FILEALREADYEXISTS)
-                c.BRADETOServer.SetLastError(r.ErrorCode, "Can't create file");
+                c.SRTServer.SetLastError(r.ErrorCode, "Can't create file");
             else
-                c.BRADETOServer.SetLastError(r.ErrorCode, c.BRADETOServer.GetErrorMessage(r.ErrorCode));
+                c.SRTServer.SetLastError(r.ErrorCode, c.SRTServer.GetErrorMessage(r.ErrorCode));
 
             CornerstoneResult.CheckResult(r);
 
             result.Value = CornerstoneUploadResult.CornerstoneUploadResultValue.UploadFailed;
         }
 
+        return result;
+    }
+
+    public class CornerstoneServerStreamingUploadConfiguration
+    {
+        public string Name { get; set; }
+        public string FullPath { get; set; }
+        public bool IsFirstChunk { get; set; }
+        public bool IsLastChunk { get; set; }
+        public bool IsChunked { get; set; }
+    }
+
+    private static CornerstoneServerStreamingUploadConfiguration configureStreamingUploadConfiguration(HttpContext context, HttpPostedFile file, System.Collections.Specialized.NameValueCollection collection)
+    {
+        CornerstoneServerStreamingUploadConfiguration config = new CornerstoneServerStreamingUploadConfiguration();
+
+        config.Name = collection["name"];
+        if (String.IsNullOrEmpty(config.Name))
+            config.Name = Path.GetFileName(file.FileName);
+
+        string folder = collection["path"];
+        if (String.IsNullOrEmpty(folder))
+            folder = context.Session["CurRemoteDir"] as string;
+        if (String.IsNullOrEmpty(folder))
+            folder = "/";
+        config.FullPath = sanitizeDirectoryPath(folder) + config.Name;
+
+        // "chunk" is 0-based. A request without "chunks" is one whole chunk, first and last.
+        int chunk = String.IsNullOrEmpty(collection["chunk"]) ? 0 : Convert.ToInt32(collection["chunk"]);
+        int chunks = String.IsNullOrEmpty(collection["chunks"]) ? 1 : Convert.ToInt32(collection["chunks"]);
+        config.IsChunked = chunks > 1;
+        config.IsFirstChunk = chunk == 0;
+        config.IsLastChunk = chunk >= chunks - 1;
+
+        return config;
+    }
+
+    private static CornerstoneServerFileElement getCornerstoneFileElement(string path, HttpContext context = null)
+    {
+        CornerstoneServerFileElement element = null;
+        CornerstoneServerConnection c = CornerstoneServerConnection.GetCurrentConnection(context);
+        try
+        {
+            FileSystem fs = c.CreateFileSystem();
+            IServerAPIResult result = fs.GetObjectProperties(c.SRTSession, path);
+            if (result.ErrorCode == 0 && result.Result is DataRecord)
+                element = new CornerstoneServerFileElement(result.Result as DataRecord, context);
+            CornerstoneResult.CheckResult(result);
+        }
+        catch (CornerstoneServerException ex)
+        {
+            CornerstoneServerException.HandleCornerstoneException(ex);
+        }
+        catch (Exception ex)
+        {
+            c.LogException(ex);
+        }
+        return element;
+    }
+
+    private static CornerstoneUploadResult streamingQuickSendCopyFileContent(HttpContext context, string path)
+    {
+        CornerstoneUploadResult result = new CornerstoneUploadResult();
+        CornerstoneServerConnection c = CornerstoneServerConnection.GetCurrentConnection(context);
+        try
+        {
+            FileSystem fs = c.CreateFileSystem();
+            string name = Path.GetFileName(path);
+
+            // The logged-on user's file is read through SRTSession and written under its file
+            // name into the quick-send session.
+            ServerAPIResult r = fs.OpenFileStream(c.SRTSession, path, (int)CornerstoneServerOpenPermissions.ReadOnly, 0);
+            CornerstoneResult.CheckResult(r);
+            SRTStream source = r.Result as SRTStream;
+
+            r = fs.OpenFileStream(c.SRTQuickSendSession, name, (int)CornerstoneServerOpenPermissions.Write, (long)source.Size);
+            if (r.ErrorCode != 0)
+                source.Close((int)CornerstoneServerCloseModifications.SaveModifications);
+            CornerstoneResult.CheckResult(r);
+            SRTStream target = r.Result as SRTStream;
+
+            byte[] buf = new byte[CORNER_UPLOAD_BUFFER_SIZE];
+            int bytesCount = source.Read(buf.Length, buf);
+            while (bytesCount > 0 && r.ErrorCode == 0)
+            {
+                r = target.Write(buf, (ulong)bytesCount);
+                bytesCount = source.Read(buf.Length, buf);
+            }
+
+            source.Close((int)CornerstoneServerCloseModifications.SaveModifications);
+            target.Close((int)CornerstoneServerCloseModifications.SaveModifications);
+
+            // As in the quick-send upload, a failed write removes the partial file.
+            if (r.ErrorCode != 0)
+                fs.DeleteFile(c.SRTQuickSendSession, name);
+            CornerstoneResult.CheckResult(r);
+
+            result.Value = CornerstoneUploadResult.CornerstoneUploadResultValue.UploadSucceeded;
+            result.Name = name;
+        }
+        catch (CornerstoneServerException ex)
+        {
+            CornerstoneServerException.HandleCornerstoneException(ex);
+        }
+        catch (Exception ex)
+        {
+            c.LogException(ex);
+        }
         return result;
     }
 }

@@ -116,6 +116,36 @@ public static partial class CornerstoneServer
     public const int STGM_READWRITE = 2;
 
     /// <summary>
+    /// Error codes of the file server that callers allow or test for.
+    /// </summary>
+    public const int SR_E_FINDFIRST = 5130;
+    public const int SR_E_BADPATH = 5131;
+    public const int SR_E_FILENOTFOUND = 5132;
+    public const int SR_E_FX_WEBUI_LIST_FAILED = 5133;
+    public const int SR_E_EOR = 5134;
+    public const int SR_E_OTHER = 5199;
+
+    /// <summary>
+    /// Quick-link permission values, joined with commas in the qlperms column of a new link.
+    /// </summary>
+    public const string CORNER_QUICKLINK_PERM_VIEW = "1";
+    public const string CORNER_QUICKLINK_PERM_DOWNLOAD = "2";
+    public const string CORNER_QUICKLINK_PERM_DELETE = "4";
+
+    public const string CORNER_USER_DEFAULT_DOMAIN = "DEFAULT";
+    public const int CORNER_UPLOAD_BUFFER_SIZE = 65536;
+
+    public const string SESSION_SERVER_QUICKLINK_VIEW = "QuickLinkView";
+    public const string SESSION_SERVER_QUICKLINK_VIEW_AUTHENTICATION_STATE = "QuickLinkViewAuthenticationState";
+    public const string SESSION_SERVER_QUICKLINK_VIEW_AUTHENTICATED = "QuickLinkViewAuthenticated";
+    public const string SESSION_SERVER_QUICKLINK_VIEW_AUTHENTICATED_AD_HOC = "QuickLinkViewAuthenticatedAdHoc";
+
+    /// <summary>
+    /// The tickettype column of a quick link; quick sends are written as the literal 1.
+    /// </summary>
+    public enum CornerstoneTicketType { QuickLink = 0 }
+
+    /// <summary>
     /// The public wrappers return whatever the private helper returns; the result created first is
     /// always replaced.
     /// </summary>
@@ -202,6 +232,15 @@ public static partial class CornerstoneServer
         CornerstoneQuickLinkLogonResult result = new CornerstoneQuickLinkLogonResult();
 
         result = userQuickLinkLogon(quickLinkId, ownerId, recipientId, password, address);
+
+        return result;
+    }
+
+    public static CornerstoneLookupUserParametersResult UserGetParameters(List<string> parameters)
+    {
+        CornerstoneLookupUserParametersResult result = null;
+
+        result = userGetParameters(parameters);
 
         return result;
     }
@@ -602,14 +641,13 @@ public static partial class CornerstoneServer
 
             if (fileSystem != null)
             {
-                string userParams = "UserParams." + parameter;
+                string userParams = "UserParams." + parameter + "." + userId + "." + sessionId;
                 IServerAPIResult serverResult = null;
                 DataRecord dr;
 
-                // The cache key holds only the parameter name, not userId or sessionId, so within
-                // one ASP.NET session the first value fetched for a parameter is returned for
-                // every user asked about later. A null value is never cached, because storing null
-                // leaves the key looking empty; an empty string is cached.
+                // The cache key holds the parameter name, the user and the session passed in. A
+                // null value is never cached, because storing null leaves the key looking empty;
+                // an empty string is cached.
                 if (HttpContext.Current.Session[userParams] == null)
                 {
                     // The blank data row acts as a request template: the single field set to ""

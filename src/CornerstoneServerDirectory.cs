@@ -6,14 +6,120 @@ using System.Security.Cryptography;
 using System.IO;
 using System.Runtime;
 using System.Web;
-using Aspose.Cells;
 using Newtonsoft.Json;
-using Cornerstone.Preview.AsposeConversion;
 
 using SRT.Titan.Interop;
 
 public static partial class CornerstoneServer
 {
+    /// <summary>
+    /// Each public member below only forwards to the private worker of the same name starting in
+    /// lower case.
+    /// </summary>
+    public static CornerstoneDirectoryContentResult DirectoryGetListingSharedUser(string path, string pathTicketId, string pathQuickLinkUNC, CornerstoneServerSortType sortType, CornerstoneServerSortDirection sortDirection, int? page = null, int? count = null)
+    {
+        CornerstoneDirectoryContentResult result = new CornerstoneDirectoryContentResult();
+        result = directoryGetListingSharedUser(path, pathTicketId, pathQuickLinkUNC, sortType, sortDirection, page, count);
+        return result;
+    }
+
+    public static CornerstoneDirectoryContentResult DirectoryGetListingSearch(string path, string search, CornerstoneServerSortType sortType, CornerstoneServerSortDirection sortDirection, int? page = null, int? count = null)
+    {
+        CornerstoneDirectoryContentResult result = new CornerstoneDirectoryContentResult();
+        result = directoryGetListingSearch(path, search, sortType, sortDirection, page, count);
+        return result;
+    }
+
+    public static int DirectoryGetListingItemCount(string path)
+    {
+        return directoryGetListingItemCount(path);
+    }
+
+    public static int DirectoryGetListingUserSharedItemCount(string path)
+    {
+        return directoryGetListingUserSharedItemCount(path);
+    }
+
+    public static int DirectoryGetListingSharedUserItemCount(string path)
+    {
+        return directoryGetListingSharedUserItemCount(path);
+    }
+
+    public static int DirectoryGetListingSearchItemCount(string path, string search)
+    {
+        return directoryGetListingSearchItemCount(path, search);
+    }
+
+    public static CornerstoneDirectoryContentResult DirectoryGetListingDirectories(string path)
+    {
+        CornerstoneDirectoryContentResult result = new CornerstoneDirectoryContentResult();
+        result = directoryGetListingDirectories(path);
+        return result;
+    }
+
+    public static string DirectoryGetListingParentDirectory(string path)
+    {
+        return directoryGetListingParentDirectory(path);
+    }
+
+    public static string DirectorySetCurrentRemoteDirectory(string path, bool overridePermissions = false)
+    {
+        return directorySetCurrentRemoteDirectory(path, overridePermissions);
+    }
+
+    public static CornerstoneCurrentDirectoryResult DirectoryGetCurrentRemoteDirectory()
+    {
+        CornerstoneCurrentDirectoryResult result = new CornerstoneCurrentDirectoryResult();
+        result = directoryGetCurrentRemoteDirectory();
+        return result;
+    }
+
+    public static CornerstoneRenameResult DirectoryRenameDirectoryListingItem(string sourcePath, string destinationPath, bool overwrite = false)
+    {
+        CornerstoneRenameResult result = new CornerstoneRenameResult();
+        result = directoryRenameDirectoryListingItem(sourcePath, destinationPath, overwrite);
+        return result;
+    }
+
+    public static CornerstoneCopyResult DirectoryCopyDirectoryListingItem(string sourcePath, string destinationPath, bool overwrite = false)
+    {
+        CornerstoneCopyResult result = new CornerstoneCopyResult();
+        result = directoryCopyDirectoryListingItem(sourcePath, destinationPath, overwrite);
+        return result;
+    }
+
+    public static CornerstoneCreateFolderResult DirectoryCreateFolder(string path)
+    {
+        CornerstoneCreateFolderResult result = new CornerstoneCreateFolderResult();
+        result = directoryCreateFolder(path);
+        return result;
+    }
+
+    public static CornerstoneDeleteItemResult DirectoryDeleteListingItem(string path)
+    {
+        CornerstoneDeleteItemResult result = new CornerstoneDeleteItemResult();
+        result = directoryDeleteListingItem(path);
+        return result;
+    }
+
+    public static CornerstoneBooleanResult IsDirectory(string path, string sessionId)
+    {
+        CornerstoneBooleanResult result = new CornerstoneBooleanResult();
+        result = isDirectory(path, sessionId);
+        return result;
+    }
+
+    public static bool ServerEFSEnabled()
+    {
+        return serverEFSEnabled();
+    }
+
+    public static string ServerGetLastError()
+    {
+        CornerstoneServerConnection connection = CornerstoneServerConnection.GetCurrentConnection();
+        return connection.SRTServer.GetLastError();
+    }
+
     /* only to be called when accessing file space from outside of user's file name space (ie: you are not the owner and the file is shared) */
     private static CornerstoneDirectoryContentResult directoryGetListingSharedUser(string path, string pathTicketId, string pathQuickLinkUNC, CornerstoneServerSortType sortType, CornerstoneServerSortDirection sortDirection, int? page = null, int? count = null)
     {
@@ -36,7 +142,7 @@ public static partial class CornerstoneServer
                 DataRecord qlSearchRecord = r_dt_quicklinks.Result as DataRecord;
                 qlSearchRecord.SetValue(FXDB_CNAME_RECIPIENTID, connection.CurrentUserId);
                 qlSearchRecord.SetValue(FXDB_CNAME_TICKETID, pathTicketId);
-                qlSearchRecord.SetValue(FXDB_CNAME_TICKETTYPE, string.Format("{0}", (int)TicketType.Share));
+                qlSearchRecord.SetValue(FXDB_CNAME_TICKETTYPE, string.Format("{0}", (int)CornerstoneTicketType.QuickLink));
 
                 // All matching quick links for this recipient and ticket are fetched in one call
                 // from row 0. Paging applies only to the folder listing further down.
@@ -126,7 +232,7 @@ public static partial class CornerstoneServer
                 int listStartRow = 0;
 
                 qlSearchRecord.SetValue(FXDB_CNAME_RECIPIENTID, connection.CurrentUserId);
-                qlSearchRecord.SetValue(FXDB_CNAME_TICKETTYPE, string.Format("{0}", (int)TicketType.Share));
+                qlSearchRecord.SetValue(FXDB_CNAME_TICKETTYPE, string.Format("{0}", (int)CornerstoneTicketType.QuickLink));
 
                 // The first batch starts at 0. When count is absent, Int32.MaxValue makes it the
                 // whole share list.
@@ -326,7 +432,7 @@ public static partial class CornerstoneServer
 
             // Counts every Share ticket whose owner is the current user.
             qlSearchRecord.SetValue(FXDB_CNAME_OWNERID, connection.CurrentUserId);
-            qlSearchRecord.SetValue(FXDB_CNAME_TICKETTYPE, string.Format("{0}", (int)TicketType.Share));
+            qlSearchRecord.SetValue(FXDB_CNAME_TICKETTYPE, string.Format("{0}", (int)CornerstoneTicketType.QuickLink));
 
             r_dt_quicklinks = ((ISRTFileSystem)fs).QuickLinkEnumCount(connection.SRTSession, qlSearchRecord);
             CornerstoneResult.CheckResult(r_dt_quicklinks);
@@ -366,7 +472,7 @@ public static partial class CornerstoneServer
             if (string.IsNullOrEmpty(path) || path == "/")
             {
                 qlSearchRecord.SetValue(FXDB_CNAME_RECIPIENTID, connection.CurrentUserId);
-                qlSearchRecord.SetValue(FXDB_CNAME_TICKETTYPE, string.Format("{0}", (int)TicketType.Share));
+                qlSearchRecord.SetValue(FXDB_CNAME_TICKETTYPE, string.Format("{0}", (int)CornerstoneTicketType.QuickLink));
 
                 r_dt_quicklinks = ((ISRTFileSystem)fs).QuickLinkEnumCount(connection.SRTSession, qlSearchRecord);
                 CornerstoneResult.CheckResult(r_dt_quicklinks);
@@ -875,5 +981,64 @@ public static partial class CornerstoneServer
         }
 
         return r;
+    }
+
+    private static CornerstoneDirectoryContentResult directoryGetContent(CornerstoneServerListingFilter filter, string path, CornerstoneServerSortType sortType, CornerstoneServerSortDirection sortDirection, out ServerAPIResult result)
+    {
+        CornerstoneDirectoryContentResult content = new CornerstoneDirectoryContentResult();
+        CornerstoneServerConnection connection = CornerstoneServerConnection.GetCurrentConnection();
+
+        string curPath = path;
+        if (!curPath.EndsWith("/"))
+            curPath += "/";
+        curPath += "*";
+
+        int listFilter = filter == CornerstoneServerListingFilter.Folders ? (int)CornerstoneServerFSListFilter.FoldersOnly : 0;
+
+        FileSystem fs = connection.CreateFileSystem();
+        result = fs.List(connection.SRTSession, curPath, listFilter, (int)sortType, (int)sortDirection, 0, Int32.MaxValue) as ServerAPIResult;
+        content.ServerResult = result;
+
+        DataTable dt = result.Result as DataTable;
+        if (result.ErrorCode == 0 && dt != null)
+        {
+            for (int i = 0; i < dt.Count; i++)
+                content.Content.Add(new CornerstoneServerFileElement(dt[i], path));
+        }
+
+        return content;
+    }
+
+    /// <summary>
+    /// A null sessionId falls back to the connection's current session.
+    /// </summary>
+    private static CornerstoneBooleanResult isDirectory(string path, string sessionId = null)
+    {
+        CornerstoneBooleanResult result = new CornerstoneBooleanResult();
+        CornerstoneServerConnection connection = CornerstoneServerConnection.GetCurrentConnection();
+
+        try
+        {
+            FileSystem fs = connection.CreateFileSystem();
+            IServerAPIResult r = fs.GetObjectProperties(sessionId == null ? connection.SRTSession : sessionId, path);
+            result.ServerResult = r;
+
+            DataRecord record = r.Result as DataRecord;
+            if (r.ErrorCode == 0 && record != null)
+                result.BooleanValue = (Convert.ToInt32(record[FX_DATACOL_ATTR]) & (int)CornerstoneServerFileAttributes.IsDirectory) == (int)CornerstoneServerFileAttributes.IsDirectory;
+        }
+        catch (Exception ex)
+        {
+            result.Exception = ex;
+            connection.LogException(ex);
+        }
+
+        return result;
+    }
+
+    private static bool serverEFSEnabled()
+    {
+        CornerstoneServerConnection connection = CornerstoneServerConnection.GetCurrentConnection();
+        return ((Params)connection.SRTServer.Params)[FX_REGVAL_SHARED_EFS_ENABLE] == "1";
     }
 }
