@@ -62,6 +62,9 @@ public class ApiHandler : IHttpHandler, IRequiresSessionState
 
                 context.Session["DownloadMimeType"] = path != null ? CornerstoneServer.StreamingGetMimeType(path) : "application/zip";
                 context.Session["DownloadOriginalFile"] = path != null ? Path.GetFileName(path.TrimEnd('/')) : "download.zip";
+                // A link's root ("<ticketid>://") names no file: the link's object does.
+                if (path != null && path.EndsWith("://"))
+                    context.Session["DownloadOriginalFile"] = CornerstoneServer.ResolveQuickLink(path.Substring(0, path.Length - 3)).Name;
             }
 
             object result = method.Invoke(null, args);
@@ -74,6 +77,7 @@ public class ApiHandler : IHttpHandler, IRequiresSessionState
                 connection.SRTSession = logon.SessionId;
                 connection.CurrentUserId = valueOf(context, "recipientId");
                 context.Session[CornerstoneServer.SESSION_SERVER_QUICKLINK_VIEW] = valueOf(context, "quickLinkId");
+                CornerstoneServerConnection.SaveCurrentConnection(connection);
             }
 
             if (result is Stream)

@@ -39,9 +39,6 @@ namespace SRT.Titan.Interop
 
         internal string Get(string field) { string v; return F.TryGetValue(field, out v) && v != null ? v : ""; }
         internal DataRecord Copy() { var r = new DataRecord(); foreach (var kv in F) r.F[kv.Key] = kv.Value; return r; }
-
-        // A link record reads as its public link (the back end takes Convert.ToString of a resolved link as its URL).
-        public override string ToString() { return Get("publink"); }
     }
 
     public partial class DataTable

@@ -124,12 +124,12 @@ namespace SRT.Titan.Interop
             return used;
         }
 
-        /// <summary>The quota left to a user in bytes, or -1 when the user has no quota.</summary>
+        /// <summary>The quota left to a user in bytes (0 when over it), or -1 when the user has no quota.</summary>
         internal static long Left(string userId)
         {
             var u = FindUser(LoadUsers(), userId);
             if (u == null || u.Get("DiskQuota") != "1") return -1;
-            return Convert.ToInt64(u.Get("DiskQuotaCnt")) - Used(u);
+            return Math.Max(0, Convert.ToInt64(u.Get("DiskQuotaCnt")) - Used(u));
         }
     }
 }

@@ -30,7 +30,8 @@ public class Client
     {
         List<KeyValuePair<string, string>> fields = new List<KeyValuePair<string, string>>();
         for (int i = 0; i < args.Length; i += 2)
-            fields.Add(new KeyValuePair<string, string>(args[i], args[i + 1]));
+            if (args[i + 1] != null)
+                fields.Add(new KeyValuePair<string, string>(args[i], args[i + 1]));
 
         HttpContent content = new FormUrlEncodedContent(fields);
         if (file != null)
