@@ -636,9 +636,13 @@ public static partial class CornerstoneServer
             quicksendRow.SetValue(FXDB_CNAME_TICKETID, quicklink);
             quicksendRow.SetValue(FXDB_CNAME_QLPERMS, quickLinkPermissionValues(permissions));
 
-            serverResult = serverInterop.QuickLinkUpdate(serverInfo.SRTSession, quicksendRow);
-            if (serverResult.ErrorCode == 0)
-                result.Value = CornerstoneModifyQuickLinkPermissionsResult.CornerstoneModifyQuickLinkPermissionsResultValue.ModifyQuickLinkPermissionsSucceeded;
+            // Only a ticket among the current user's own quick sends is updated.
+            if (quickSendRecipientRows(serverInterop, serverInfo, quicklink).Count != 0)
+            {
+                serverResult = serverInterop.QuickLinkUpdate(serverInfo.SRTSession, quicksendRow);
+                if (serverResult.ErrorCode == 0)
+                    result.Value = CornerstoneModifyQuickLinkPermissionsResult.CornerstoneModifyQuickLinkPermissionsResultValue.ModifyQuickLinkPermissionsSucceeded;
+            }
             CornerstoneResult.CheckResult(serverResult);
             result.ServerResult = serverResult;
         }

@@ -11,7 +11,7 @@ namespace SRT.Titan.Interop
     /// <summary>The server object: settings, log and last error.</summary>
     public partial class Server
     {
-        static string lastError = "";
+        string lastError = "";
 
         public Params Params { get { return Store.Settings(); } }
 

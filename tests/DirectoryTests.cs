@@ -23,7 +23,9 @@ public class DirectoryTests
         Assert.Equal("plan (1).txt", (string)erin.Json("CornerstoneServer.DirectoryGetUniqueName", "path", "/work2/plan.txt"));
 
         erin.Json("CornerstoneServer.DirectoryRenameDirectoryListingItem", "sourcePath", "/work2", "destinationPath", "/work3");
-        Assert.Equal(new[] { "work", "work3" }, erin.Json("CornerstoneServer.DirectoryGetListingDirectories", "path", "/")["Content"].Select(e => (string)e["Name"]).ToArray());
+        string[] folders = erin.Json("CornerstoneServer.DirectoryGetListingDirectories", "path", "/")["Content"].Select(e => (string)e["Name"]).ToArray();
+        Assert.Contains("work3", folders);
+        Assert.DoesNotContain("work2", folders);
 
         Assert.Equal(1, (int)erin.Json("CornerstoneServer.DirectoryDeleteListingItem", "path", "/work3/plan.txt")["Value"]);
         Assert.Equal(1, (int)erin.Json("CornerstoneServer.DirectoryDeleteListingItem", "path", "/work3")["Value"]);
@@ -32,12 +34,14 @@ public class DirectoryTests
     }
 
     [Fact]
-    public void DeletingAMissingItemFailsAndLeavesTheLastError()
+    public void DeletingAMissingItemFailsAndLeavesTheUsersOwnLastError()
     {
         Client erin = Client.LogOn("erin", "erinpw");
+        Client alice = Client.LogOn("alice", "alicepw");
 
         Assert.Equal(500, (int)erin.Send("CornerstoneServer.DirectoryDeleteListingItem", null, null, "path", "/missing.txt").StatusCode);
-        Assert.False(string.IsNullOrEmpty((string)erin.Json("CornerstoneServer.ServerGetLastError")));
+        alice.Upload("CornerstoneServer.StreamingUploadFileContent", new byte[1000001], "toobig.bin", "path", "/");
+        Assert.Equal("File not found", (string)erin.Json("CornerstoneServer.ServerGetLastError"));
         Assert.True((bool)erin.Json("CornerstoneServer.ServerEFSEnabled"));
     }
 
@@ -57,6 +61,7 @@ public class DirectoryTests
     [Fact]
     public void CurrentFolderIsKeptOnlyWhereListingIsAllowed()
     {
+        string downloadOnly = QuickLinkTests.Share(Client.LogOn("alice", "alicepw"), "/docs", "download", "erin");
         Client erin = Client.LogOn("erin", "erinpw");
 
         Assert.Equal("/", (string)erin.Json("CornerstoneServer.DirectoryGetCurrentRemoteDirectory")["Directory"]);
@@ -65,7 +70,7 @@ public class DirectoryTests
         JToken current = erin.Json("CornerstoneServer.DirectoryGetCurrentRemoteDirectory");
         Assert.Equal("/here", (string)current["Directory"]);
         Assert.Equal("RWADNMRLIGSXU", (string)current["Permissions"]);
-        Assert.Equal("", (string)erin.Json("CornerstoneServer.DirectorySetCurrentRemoteDirectory", "path", "/nowhere"));
+        Assert.Equal("", (string)erin.Json("CornerstoneServer.DirectorySetCurrentRemoteDirectory", "path", downloadOnly + "://"));
     }
 
     [Fact]

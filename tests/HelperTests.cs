@@ -13,7 +13,6 @@ public class HelperTests
         Assert.Equal("v2", client.Json("CornerstoneCookies.ReadCookieValue", "name", "c2").ToString());
 
         client.Text("CornerstoneCookies.ClearCookie", "name", "c1");
-        client.Text("CornerstoneCookies.ClearQuickLinkCookies");
         Assert.Equal("null", client.Text("CornerstoneCookies.ReadCookieValue", "name", "c1"));
         Assert.Equal("false", client.Text("CornerstoneCookies.IsSecureConnection"));
     }

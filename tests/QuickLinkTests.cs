@@ -77,12 +77,17 @@ public class QuickLinkTests
     }
 
     [Fact]
-    public void ClearRecentlySharedClearsEveryLinkOfTheRecipient()
+    public void RecentFlagsAreClearedOneOrAllAtOnce()
     {
         Client alice = Client.LogOn("alice", "alicepw");
-        Share(alice, "/docs/readme.txt", "view", "admin");
+        string first = Share(alice, "/docs/readme.txt", "view", "admin");
+        string second = Share(alice, "/docs", "view", "admin");
         Client admin = Client.LogOn("admin", "adminpw");
-        Assert.NotEmpty(ids(admin.Json("CornerstoneServer.QuickLinkEnumerateRecentlyShared")));
+
+        admin.Text("CornerstoneServer.QuickLinkClearRecentFlag", "quicklink", first);
+        string[] recent = ids(admin.Json("CornerstoneServer.QuickLinkEnumerateRecentlyShared"));
+        Assert.DoesNotContain(first, recent);
+        Assert.Contains(second, recent);
 
         admin.Text("CornerstoneServer.QuickLinkClearRecentlyShared");
         Assert.Empty(ids(admin.Json("CornerstoneServer.QuickLinkEnumerateRecentlyShared")));
@@ -128,14 +133,26 @@ public class QuickLinkTests
     {
         Client alice = Client.LogOn("alice", "alicepw");
         alice.Upload("CornerstoneServer.StreamingUploadFileContent", Encoding.UTF8.GetBytes("x"), "s3.txt", "path", "/");
+        int shares = int.Parse(alice.Text("CornerstoneServer.DirectoryGetListingUserSharedItemCount", "path", "/"));
         string id = Share(alice, "/s3.txt", "view", "erin");
-        string shares = alice.Text("CornerstoneServer.DirectoryGetListingUserSharedItemCount", "path", "/");
 
         alice.Json("CornerstoneServer.DirectoryRenameDirectoryListingItem", "sourcePath", "/s3.txt", "destinationPath", "/s3-moved.txt");
 
         Assert.Equal("/s3-moved.txt", (string)alice.Json("CornerstoneServer.ResolveQuickLink", "quickLinkId", id)["TranslatedPath"]);
         Assert.Equal(new[] { id }, ids(alice.Json("CornerstoneServer.QuickLinkEnumeratePath", "path", "/s3-moved.txt")));
-        Assert.Equal(shares, alice.Text("CornerstoneServer.DirectoryGetListingUserSharedItemCount", "path", "/"));
+        Assert.Equal((shares + 1).ToString(), alice.Text("CornerstoneServer.DirectoryGetListingUserSharedItemCount", "path", "/"));
+    }
+
+    [Fact]
+    public void ModifyingAFoldersPathMovesTheLinksInsideIt()
+    {
+        Client alice = Client.LogOn("alice", "alicepw");
+        alice.Json("CornerstoneServer.DirectoryCreateFolder", "path", "/mp");
+        alice.Upload("CornerstoneServer.StreamingUploadFileContent", Encoding.UTF8.GetBytes("x"), "f.txt", "path", "/mp/");
+        string id = Share(alice, "/mp/f.txt", "view", "erin");
+
+        Assert.Equal(1, (int)alice.Json("CornerstoneServer.QuickLinkModifyPath", "path", "/mp", "newPath", "/mq")["Value"]);
+        Assert.Equal(new[] { id }, ids(alice.Json("CornerstoneServer.QuickLinkEnumeratePath", "path", "/mq/f.txt")));
     }
 
     [Fact]

@@ -46,6 +46,8 @@ public class QuickSendTests
         Assert.Equal("1", (string)resolved["IsDirectory"]);
 
         Client erin = Client.LogOn("erin", "erinpw");
+        Assert.Equal(0, (int)erin.Json("CornerstoneServer.QuickSendModifyPermission", "path", unc, "username", "erin", "permissions", "view|edit", "quicklink", id)["Value"]);
+        Assert.Equal("R------L-----", alice.Json("CornerstoneServer.QuickSendGetPermissions", "quickLinkId", id, "path", unc, "sessionId", null).ToString());
         Assert.Equal("aaa", Encoding.UTF8.GetString(erin.Bytes("CornerstoneServer.StreamingDownloadFileContent", "path", unc + "a.txt")));
 
         Assert.Equal(1, (int)alice.Json("CornerstoneServer.QuickSendDelete", "path", unc)["Value"]);
