@@ -285,6 +285,8 @@ public static partial class CornerstoneServer
                                     result.Content.Add(newElement);
                                 }
                             }
+                            // Rows of the same quick send (one per front end) list the same folder once.
+                            break;
                         }
                     }
                     CornerstoneResult.CheckResult(serverResult);
@@ -303,7 +305,7 @@ public static partial class CornerstoneServer
 
                     while ((serverResult.ErrorCode == 0 && serverResult.Result is DataTable && ((DataTable)serverResult.Result).Count != 0))
                     {
-                        if (intStart == page.Value)
+                        if (intStart == (page.HasValue ? page.Value : 0))
                         {
                             string sLastQuickSendId = "";
                             for (int i = 0; i < ((DataTable)serverResult.Result).Count; i++)

@@ -640,6 +640,7 @@ public static partial class CornerstoneServer
                     {
                         throw new CornerstoneServerInvalidServerStateException();
                     }
+                }
                     CornerstoneResult.CheckResult(r);
                     if (r.ErrorCode == 0)
                     {
@@ -690,7 +691,6 @@ public static partial class CornerstoneServer
                             }
                         }
                     }
-                }
             }
         }
         catch (CornerstoneServerException ex)

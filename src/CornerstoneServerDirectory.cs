@@ -171,8 +171,8 @@ public static partial class CornerstoneServer
                             quicklinkPermissions = Convert.ToString(qlRow[FX_DATACOL_PERMISSIONS]);
 
 
-                        // Only the quick link for the requested ticket drives the listing. Each
-                        // row that matches lists the folder again.
+                        // Only the quick link for the requested ticket drives the listing, and
+                        // the first row that matches lists the folder once.
                         if (quickLinkTicketId != pathTicketId)
                             continue;
 
@@ -212,6 +212,7 @@ public static partial class CornerstoneServer
                                 result.Content.Add(cel);
                             }
                         }
+                        break;
                     }
                 }
                 else if (r_dt_quicklinks.ErrorCode != 0)
@@ -246,7 +247,7 @@ public static partial class CornerstoneServer
                 while (r_dt_quicklinks.ErrorCode == 0 && (dt_quickLinks = r_dt_quicklinks.Result as DataTable) != null && dt_quickLinks.Count > 0)
                 {
                     //only add entries for the requested page
-                    if (listStartRow == page.Value)
+                    if (listStartRow == (page.HasValue ? page.Value : 0))
                     {
                         for (int qlCount = 0; qlCount < dt_quickLinks.Count; qlCount++)
                         {

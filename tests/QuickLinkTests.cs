@@ -58,7 +58,7 @@ public class QuickLinkTests
         string id = Share(alice, "/docs", "view|download", "erin");
         Client erin = Client.LogOn("erin", "erinpw");
 
-        JToken top = erin.Json("CornerstoneServer.DirectoryGetListingSharedUser", "path", "/", "sortType", "SortName", "sortDirection", "SortAscending", "page", "0", "count", "50");
+        JToken top = erin.Json("CornerstoneServer.DirectoryGetListingSharedUser", "path", "/", "sortType", "SortName", "sortDirection", "SortAscending");
         JToken docs = top["Content"].Single(e => (string)e["TicketId"] == id);
         Assert.Equal("Alice Archer", (string)docs["Owner"]);
         Assert.True((bool)docs["IsRecent"]);

@@ -15,7 +15,7 @@ public class QuickSendTests
         JToken created = owner.Json("CornerstoneServer.QuickSendCreate", "toUsers", "erin", "ccUsers", "", "bccUsers", "", "subject", subject,
             "message", "m", "permissions", "view|download", "expireyType", "0", "expireyInfo", "", "password", password);
         Assert.Equal(0, (int)created["Value"]);
-        JToken listing = owner.Json("CornerstoneServer.DirectoryGetListingUserQuickLinks", new[] { "path", "/", "page", "0", "count", "100" }.Concat(Sorted).ToArray());
+        JToken listing = owner.Json("CornerstoneServer.DirectoryGetListingUserQuickLinks", new[] { "path", "/", "count", "100" }.Concat(Sorted).ToArray());
         return (string)listing["Content"].Single(e => (string)e["DisplayName"] == subject)["QuickSendId"];
     }
 
@@ -65,6 +65,7 @@ public class QuickSendTests
         Assert.Equal(0, (int)visitor.Json("CornerstoneServer.UserQuickLinkLogon", "quickLinkId", id, "ownerId", "2", "recipientId", "6", "password", "wrong", "address", "127.0.0.1")["Value"]);
         Assert.Equal(1, (int)visitor.Json("CornerstoneServer.UserQuickLinkLogon", "quickLinkId", id, "ownerId", "2", "recipientId", "6", "password", "secret", "address", "127.0.0.1")["Value"]);
         Assert.Equal("p", Encoding.UTF8.GetString(visitor.Bytes("CornerstoneServer.StreamingDownloadFileContent", "path", id + "://p.txt")));
+        Assert.Equal("p", Encoding.UTF8.GetString(visitor.Bytes("CornerstoneServer.StreamingGetFileStreamContent", "path", id + "://p.txt")));
     }
 
     [Fact]
